@@ -21,7 +21,7 @@ public static partial class ProblemReports
     private static readonly object Gate = new();
 
     /// <summary>상주 묶음 폴더를 이 값으로 바꿉니다 — 묶음이 시작되기 전에 둡니다</summary>
-    public static string? Folder { get; set; }
+    public static string? Folder { get; set; } = Path.Combine(SettingsFolder.Default, FolderName);
 
     /// <summary>첨부 한 그림 묶음의 상한</summary>
     public const int MaxImageBytes = 1_572_864;

@@ -16,6 +16,34 @@ public static class CrashMarker{
 
     private static string RunningFolder=>Path.Combine(ProblemReports.Folder,"running");
 
+    /// 이 실행의 표시를 running 폴더에 남긴다 · 깨끗이 끝나면 End가 지우고, 남아 있으면 다음 실행의 ClaimDead가 죽은 실행으로 찾는다.
+    public static void Start(){
+        lock(Gate){
+            try{
+                using var process=Process.GetCurrentProcess();
+                var marker=new Marker(CrashGuard.Tool,Environment.ProcessId,process.StartTime.ToUniversalTime(),
+                    BuildInfo.Version,BuildInfo.Commit??"",Environment.ProcessPath??"");
+                var path=Path.Combine(RunningFolder,$"{CrashGuard.Tool.ToLowerInvariant()}-{Environment.ProcessId}.json");
+                Write(path,marker);
+                _path=path;
+                _mine=marker;
+            }catch(Exception exception) when(exception is IOException or UnauthorizedAccessException){
+                CrashGuard.Log("crash-marker",exception);
+            }
+        }
+    }
+
+    /// 죽기 직전의 오류와 그 시각을 이 실행의 표시에 적는다 · 다음 실행이 표시와 함께 읽는다.
+    public static void RecordFatal(Exception? exception){
+        lock(Gate){
+            if(_path is null||_mine is null)return;
+            try{
+                _mine=_mine with{Fatal=exception?.ToString(),FatalAt=DateTime.UtcNow};
+                Write(_path,_mine);
+            }catch(Exception failure) when(failure is IOException or UnauthorizedAccessException){}
+        }
+    }
+
     public static void End(){
         lock(Gate){
             if(_path is null)return;

@@ -11,6 +11,12 @@ public sealed record ShortcutDef(
     ShortcutArea Area = ShortcutArea.Anywhere,
     bool InPlayer = false);
 
+/// <summary>어디서 듣는가 — 전역은 앱이 숨어 있어도, 창별은 그 창이 맨 앞일 때만.</summary>
+public enum ShortcutScope { Global, Window }
+
+/// <summary>창 안에서 듣는 자리 — 어디서나 · 타임라인 · 미디어 목록 · 플레이어.</summary>
+public enum ShortcutArea { Anywhere, Timeline, MediaList, Player }
+
 public static class Shortcuts
 {
     public const string Record = "녹화", Shot = "이미지", Edit = "편집 창";

@@ -12,12 +12,12 @@ public static partial class ToolSignal
 
     static partial class NativeMethods
     {
-        [LibraryImport("user32.dll", StringMarshalling = StringMarshalling.Utf16)]
+        [LibraryImport("user32.dll", EntryPoint = "PostMessageW", StringMarshalling = StringMarshalling.Utf16)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static partial bool PostMessage(nint hwnd, int msg, nint wParam, nint lParam);
     }
 
-    [LibraryImport("user32.dll", StringMarshalling = StringMarshalling.Utf16)]
+    [LibraryImport("user32.dll", EntryPoint = "RegisterWindowMessageW", StringMarshalling = StringMarshalling.Utf16)]
     private static partial int RegisterWindowMessage(string name);
 
     /// <summary>같은 프로세스 안에서 듣는다</summary>
@@ -33,4 +33,11 @@ public static partial class ToolSignal
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
         { }  // 윈도우가 아니다 — 조용히 넘어간다
     }
+}
+
+/// <summary>알리는 상태 — 녹화(<see cref="ToolState.HoldRecording"/>) · 설정(<c>SettingsBook.Changed</c>)</summary>
+public enum ToolSignalKind
+{
+    Recording,
+    Settings,
 }

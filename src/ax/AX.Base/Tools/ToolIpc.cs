@@ -65,3 +65,24 @@ public static class ToolState {
         }
     }
 }
+
+public static class ToolHost {
+    public static string MutexName(string id) => $"Local\\AX.{id}{ToolScope.Suffix}";
+}
+
+public static class AppBusy {
+    static readonly List<string> Reasons = [];
+
+    public static IDisposable Enter(string reason) {
+        lock (Reasons) Reasons.Add(reason);
+        return new Leave(reason);
+    }
+
+    sealed class Leave(string reason) : IDisposable {
+        int _left;
+        public void Dispose() {
+            if (Interlocked.Exchange(ref _left, 1) == 0)
+                lock (Reasons) Reasons.Remove(reason);
+        }
+    }
+}

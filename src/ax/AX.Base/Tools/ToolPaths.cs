@@ -23,5 +23,8 @@ public static class ToolPaths {
 }
 
 public sealed class BundledToolMissingException : FileNotFoundException {
+    public BundledToolMissingException(string tool, string path)
+        : base($"{tool} 프로그램이 설치 묶음에 없습니다", path) => Tool = tool;
+
     public string Tool { get; }
 }
