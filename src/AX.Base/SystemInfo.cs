@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace AX;
 
 /// <summary>
-/// The plain facts of the machine that a bug needs. No user or machine name.
+/// 문제를 풀 때 필요한 기계의 사실만 — 사용자 이름과 컴퓨터 이름은 넣지 않습니다.
 /// </summary>
 public static class SystemInfo
 {
