@@ -18,8 +18,11 @@ public static partial class ProblemReports
         lock (Gate)
         {
             var handled = ReadHandled();
-            handled[report.Tool + "|" + report.Version + "|" + report.Fingerprint] = DateTime.UtcNow.ToString("O");
+            handled[HandledKey(report)] = DateTime.UtcNow.ToString("O");
             AtomicFile.Write(HandledPath, JsonSerializer.SerializeToUtf8Bytes(handled), true);
         }
     }
+
+    /// <summary>handled.json 의 열쇠 — 적는 쪽과 찾는 쪽이 같은 규칙을 씁니다</summary>
+    private static string HandledKey(ProblemReport report) => report.Tool + "|" + report.Version + "|" + report.Fingerprint;
 }

@@ -103,7 +103,7 @@ public static partial class ProblemReports
     {
         if (report.Kind is "user" or "test") return false;
         var handled = ReadHandled();
-        return handled.ContainsKey(report.Tool + "|" + report.Version + "|" + report.Fingerprint);
+        return handled.ContainsKey(HandledKey(report));
     }
 
     private static Dictionary<string, string> ReadHandled()
