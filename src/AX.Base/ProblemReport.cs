@@ -70,7 +70,7 @@ public sealed class ProblemReport
   {
     var trimmed = (text ?? "").Trim();
     var body = Tail(Scrub(trimmed), MaxCommentChars);
-    var report = Create("user", FirstLine(body), Guid.NewGuid().ToString("N"), [], tool: tool, withSystem: withSystem);
+    var report = Create("user", FirstLine(Scrub(trimmed)), Guid.NewGuid().ToString("N"), [], tool: tool, withSystem: withSystem);
     report.Topic = topic == TopicWish ? TopicWish : TopicBug;
     report.Comment = body;
     var c = (contact ?? "").Trim();

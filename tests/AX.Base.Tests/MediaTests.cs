@@ -7,7 +7,7 @@ public class MediaTests
     {
         Assert.True(MediaFolders.IsVideo("a.MP4"));
         Assert.True(MediaFolders.IsListedVideo("a.wmv") && !MediaFolders.IsVideo("a.wmv"));
-        Assert.True(MediaFolders.IsImage("a.PNG") && !MediaFolders.IsImage("a.psd"));
+        Assert.True(MediaFolders.IsImage("a.PNG") && !MediaFolders.IsImage("a.psd") && !MediaFolders.IsImage("a.jpg"));
         Assert.True(MediaFolders.IsAudio("a.Flac"));
         Assert.True(MediaFolders.IsEditable("a.AXE") && MediaFolders.IsProject("a.axe") && !MediaFolders.IsEditable("a.png"));
         Assert.Equal(["자막", "동영상", "프로젝트", "파일"], new[] { "a.SRT", "a.ts", "a.axe", "a.pdf" }.Select(MediaKinds.LabelOf));

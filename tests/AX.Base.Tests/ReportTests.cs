@@ -28,6 +28,7 @@ public class ReportTests
         Assert.Equal("%USERPROFILE%/clip.mp4 를 <user> 가 열면", wish.Title);
         Assert.DoesNotContain(profile, wish.Comment);
         Assert.Empty(wish.Pc);
+        Assert.Equal("첫 줄", ProblemReport.Feedback(ProblemReport.TopicWish, "첫 줄\n" + new string('가', 4500), "", false).Title);
 
         var (one, two) = (Thrown(), Thrown(other: true));
         var report = ProblemReport.Create("error", "제목", ProblemReport.ExceptionKey(one), [new("예외", one.ToString()), new("빈 칸", " ")], tool: "AXP");

@@ -8,7 +8,8 @@ using System.Runtime.InteropServices;
 public static partial class ToolSignal
 {
     /// <summary>두 실행 파일이 같은 이름을 쓰도록 — 이름을 달리하면 한쪽이 보내고 다른 쪽이 듣지 않는다</summary>
-    public static readonly int Message = RegisterWindowMessage("AX.State");
+    public static int Message => message ??= RegisterWindowMessage("AX.State");
+    static int? message;
 
     static partial class NativeMethods
     {
