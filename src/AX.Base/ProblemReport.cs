@@ -69,8 +69,9 @@ public sealed class ProblemReport
   public static ProblemReport Feedback(string topic, string text, string contact, bool withSystem, string? tool = null)
   {
     var trimmed = (text ?? "").Trim();
-    var body = Tail(Scrub(trimmed), MaxCommentChars);
-    var report = Create("user", FirstLine(Scrub(trimmed)), Guid.NewGuid().ToString("N"), [], tool: tool, withSystem: withSystem);
+    var scrubbed = Scrub(trimmed);
+    var body = Tail(scrubbed, MaxCommentChars);
+    var report = Create("user", FirstLine(scrubbed), Guid.NewGuid().ToString("N"), [], tool: tool, withSystem: withSystem);
     report.Topic = topic == TopicWish ? TopicWish : TopicBug;
     report.Comment = body;
     var c = (contact ?? "").Trim();
