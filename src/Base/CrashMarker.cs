@@ -87,9 +87,9 @@ public static class CrashMarker{
                 var claimed=Claim(stolen,path);
                 if(claimed!=null)dead.Add((claimed,marker));
             }
-            foreach(var claimed in Directory.GetFiles(RunningFolder,"*.claimed")){
+            foreach(var claimed in Directory.GetFiles(RunningFolder,"*.claimed.*")){
                 var created=File.GetLastWriteTimeUtc(claimed);
-                if(created<DateTime.UtcNow.AddDays(-1))TryDelete(claimed);
+                if(created<DateTime.UtcNow.AddDays(-1)&&!claimed.EndsWith($".claimed.{Environment.ProcessId}",StringComparison.Ordinal))TryDelete(claimed);
             }
         }
         catch(Exception exception) when(exception is IOException or UnauthorizedAccessException){}

@@ -61,7 +61,7 @@ public static class ShellReveal
         if (all.Count == 0) return "열 대상이 없습니다";
         string? err = null;
         foreach (var folder in all.Where(Directory.Exists))
-            try { Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true })?.Dispose(); }
             catch (Exception x) { err = "탐색기를 열지 못했습니다 · " + x.Message; }
         var files = all.Where(File.Exists).ToList();
         if (files.Count == 0)
