@@ -130,16 +130,16 @@ public sealed class ProblemReport
       var packed = Gzip(raw);
       if (packed.Length <= MaxPackedBytes) return packed;
 
-      var idx = Sections.Select((s, i) => (s, i)).OrderByDescending(p => p.s.Text.Length).FirstOrDefault();
+      var largest = Sections.Select((s, i) => (s, i)).OrderByDescending(p => p.s.Text.Length).FirstOrDefault();
       // Past 40 rounds, or when the largest section is already small, halving
       // no longer helps. Say what happened instead.
-      if (idx.s is null || idx.s.Text.Length < 512 || rounds > 40)
+      if (largest.s is null || largest.s.Text.Length < 512 || rounds > 40)
       {
         Sections.Clear();
         Sections.Add(new Section("안내", "신고가 너무 커서 칸을 뺐습니다."));
         return Gzip(Encoding.UTF8.GetBytes(ToJson()));
       }
-      Sections[idx.i] = idx.s with { Text = Tail(idx.s.Text, idx.s.Text.Length / 2) };
+      Sections[largest.i] = largest.s with { Text = Tail(largest.s.Text, largest.s.Text.Length / 2) };
     }
   }
 
@@ -205,7 +205,7 @@ public sealed class ProblemReport
   public static string ExceptionKey(Exception exception)
   {
     // Wrappers say nothing about the fault; key on what they wrap.
-    System.Exception inner = exception;
+    var inner = exception;
     while (inner is AggregateException ae && ae.InnerException is { } a) inner = a;
     while (inner is System.Reflection.TargetInvocationException ti && ti.InnerException is { } t) inner = t;
     var frames = (inner.StackTrace ?? "").Split('\n').Select(l => l.Trim())

@@ -30,7 +30,7 @@ public static partial class ProblemReports
     public const int MaxImages = 5;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    /// <summary>그림을 따로 잇는 통로 — 조종기의 일반 시간 안에 묶음 전체가 닿지 않을 수 있어</summary>
+    /// <summary>그림을 따로 잇는 통로 — 일반 통로의 시간 안에 묶음 전체가 닿지 않을 수 있어</summary>
     private static readonly HttpClient ImageHttp = new() { Timeout = TimeSpan.FromSeconds(90) };
 
     /// <summary>환경 변수가 있으면 그것이 이깁니다</summary>
@@ -102,8 +102,7 @@ public static partial class ProblemReports
     public static bool IsHandled(ProblemReport report)
     {
         if (report.Kind is "user" or "test") return false;
-        var handled = ReadHandled();
-        return handled.ContainsKey(HandledKey(report));
+        return ReadHandled().ContainsKey(HandledKey(report));
     }
 
     private static Dictionary<string, string> ReadHandled()

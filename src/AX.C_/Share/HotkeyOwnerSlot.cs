@@ -4,7 +4,7 @@ using System.IO.MemoryMappedFiles;
 using System.Text;
 
 /// <summary>
-/// 키를 쥔 단자를 적어 두는 칸 — 프로세스 사이에서 나눠 쓴다.
+/// 단축키를 쥔 프로세스를 적어 두는 칸 — 프로세스 사이에서 나눠 쓴다.
 /// </summary>
 public static class HotkeyOwnerSlot
 {
@@ -12,7 +12,7 @@ public static class HotkeyOwnerSlot
     private static readonly string MapName = $"Local\\AX.HotkeyOwner{Environment.GetEnvironmentVariable("AX_HOTKEY_SCOPE")}{ToolScope.Suffix}";
     private static MemoryMappedFile _map;
 
-    /// <summary>키를 쥔 단자에 닿는 파이프 이름</summary>
+    /// <summary>단축키를 쥔 프로세스에 닿는 파이프 이름</summary>
     public static string PipeName =>
         $"AX.HotkeyOwner{Environment.GetEnvironmentVariable("AX_HOTKEY_SCOPE")}{ToolScope.Suffix}.{ToolClient.SessionId}";
 
@@ -22,7 +22,7 @@ public static class HotkeyOwnerSlot
         return _map.CreateViewAccessor(0, Size);
     }
 
-    /// <summary>쥔 단자의 pid와 도구 이름 — 비어 있으면 pid가 0이다</summary>
+    /// <summary>쥔 프로세스의 pid와 도구 이름 — 비어 있으면 pid가 0이다</summary>
     public static (int Pid, string Tool) Read()
     {
         using MemoryMappedViewAccessor m = Open();
@@ -71,7 +71,7 @@ public static class HotkeyOwnerSlot
         try
         { mutex.WaitOne(TimeSpan.FromSeconds(3)); }
         catch (AbandonedMutexException)
-        { } // 푼 채 죽은 쪽이 있었다 — 지금 들어온 쪽이 쥔 것이다
+        { } // 쥔 채 죽은 쪽이 있었다 — 지금 들어온 쪽이 쥔 것이다
         return new Held(mutex);
     }
 }

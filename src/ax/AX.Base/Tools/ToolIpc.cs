@@ -60,8 +60,8 @@ public static class ToolState {
         Mutex? _mutex; IDisposable? _busy;
         public Holder(Mutex mutex, IDisposable busy) { _mutex = mutex; _busy = busy; }
         public void Dispose() {
-            System.Threading.Interlocked.Exchange(ref _mutex, null)?.Dispose();
-            System.Threading.Interlocked.Exchange(ref _busy, null)?.Dispose();
+            Interlocked.Exchange(ref _mutex, null)?.Dispose();
+            Interlocked.Exchange(ref _busy, null)?.Dispose();
         }
     }
 }

@@ -78,9 +78,9 @@ public static class ToolLauncher {
         switch (message.Cmd) {
             case "open":
                 if (message.IsSend) {
-                    args.Add("--send");
+                    args.Add(ToolArgs.SendFlag);
                     if (message.Paths.Sum(p => p.Length + 3) > ToolArgs.MaxInline) {
-                        args.Add("--paths-from");
+                        args.Add(ToolArgs.PathsFromFlag);
                         args.Add(ToolArgs.WriteList(message.Paths));
                     } else args.AddRange(message.Paths);
                 } else if (message.Path is { } openPath) {
